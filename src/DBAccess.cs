@@ -556,7 +556,7 @@ namespace DBEnginSys
 
 			// With no registry key, an empty setting or an unreadable database version, the check
 			// passes; only two known, differing values block the upgrade.
-			RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Ufsoft\WF\V8.700\Version");
+			RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Selsaro\WF\V8.700\Version");
 			if (regKey == null)
 				return true;
 

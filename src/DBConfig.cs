@@ -341,7 +341,7 @@ namespace DBEnginSys
 					string fileName = "";
 					for (int i = 0;i<arr.Count;i++)
 					{
-						fileName = arr[i].ToString().Substring(arr[i].ToString().LastIndexOf("\\")+1);
+						fileName = Path.GetFileName(arr[i].ToString());
 						if (CheckConfigName(fileName))
 						{
 							retArr.Add(fileName);
