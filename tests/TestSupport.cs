@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -51,6 +52,43 @@ namespace DBEnginSys.Tests
 		}
 	}
 
+	/// <summary>The SQL Server stand-in that tests/run.sh starts, reached with SqlClient as the program reaches it.</summary>
+	static class Sql
+	{
+		public const string Server = "127.0.0.1";
+		public const string User = "sa";
+		public const string Password = "dbe-test";
+
+		public static DataTable Query(string database, string sql)
+		{
+			return DBAccess.ExecuteDataSet("data source=" + Server + ";user id=" + User + ";password=" + Password + ";initial catalog=" + database, sql).Tables[0];
+		}
+
+		public static void Execute(string database, string sql)
+		{
+			DBAccess.ExecuteSql("data source=" + Server + ";user id=" + User + ";password=" + Password + ";initial catalog=" + database, sql);
+		}
+
+		/// <summary>A new, empty database; one that an earlier run left is dropped first.</summary>
+		public static void NewDatabase(string name)
+		{
+			Execute("master", "IF NOT EXISTS (SELECT 1 FROM sysdatabases WHERE name='" + name + "') CREATE DATABASE " + name);
+			foreach (DataRow table in Query(name, "SELECT name FROM sysobjects WHERE xtype='U'").Rows)
+				Execute(name, "DROP TABLE " + table[0]);
+		}
+
+		/// <summary>An account database with its version row and languages.</summary>
+		public static void NewAccount(string name, string version, params string[] locales)
+		{
+			NewDatabase(name);
+			Execute(name, "CREATE TABLE AccInformation (cSysID nvarchar(10), cID nvarchar(10), cName nvarchar(100), cValue nvarchar(100))");
+			Execute(name, "INSERT INTO AccInformation VALUES ('AA', '99', 'version', '" + version + "')");
+			Execute(name, "CREATE TABLE U8LangDefine (localeID nvarchar(10))");
+			foreach (string locale in locales)
+				Execute(name, "INSERT INTO U8LangDefine VALUES ('" + locale + "')");
+		}
+	}
+
 	/// <summary>Writes both settings files as the settings window saves them.</summary>
 	static class Settings
 	{
@@ -74,7 +112,8 @@ namespace DBEnginSys.Tests
 
 	/// <summary>
 	/// Closes the modal windows the program opens on this thread: message boxes are recorded and
-	/// closed; any other form goes to the handler given.
+	/// closed; the log window is activated, and closed once the run has shown its last message;
+	/// any other modal form goes to the handler given at each tick, or without one is closed.
 	/// </summary>
 	class Modals : IDisposable
 	{
@@ -82,7 +121,8 @@ namespace DBEnginSys.Tests
 		public List<string> Forms = new List<string>();
 		private Timer timer = new Timer();
 		private Action<Form> onForm;
-		private List<Form> seen = new List<Form>();
+		private bool inHandler;
+		private List<Form> activated = new List<Form>();
 
 		public Modals(Action<Form> onForm = null)
 		{
@@ -102,15 +142,46 @@ namespace DBEnginSys.Tests
 					Messages.Add((string)text.GetValue(form));
 					form.Close();
 				}
-				else if (form.Modal && !seen.Contains(form))
+				else if (form.Modal && !inHandler)
 				{
-					seen.Add(form);
-					Forms.Add(form.GetType().Name);
-					if (onForm != null)
-						onForm(form);
-					else
-						form.Close();
+					if (!Forms.Contains(form.GetType().Name))
+						Forms.Add(form.GetType().Name);
+					// Posted, so that the message boxes the handler's clicks open are closed by the
+					// next ticks (a timer does not tick while its own handler runs).
+					inHandler = true;
+					Form target = form;
+					form.BeginInvoke((MethodInvoker)delegate
+					{
+						try
+						{
+							Handle(target);
+						}
+						finally
+						{
+							inHandler = false;
+						}
+					});
 				}
+			}
+		}
+
+		private void Handle(Form form)
+		{
+			if (!(form is MainForm))
+			{
+				if (onForm != null)
+					onForm(form);
+				else
+					form.Close();
+			}
+			else if (Messages.Count > 0)
+				form.Close();
+			else if (!activated.Contains(form))
+			{
+				// Without a window manager nobody activates the log window, whose activation
+				// starts the upgrade; a user's click does that.
+				activated.Add(form);
+				typeof(Form).GetMethod("OnActivated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { EventArgs.Empty });
 			}
 		}
 
