@@ -45,6 +45,12 @@ namespace DBEnginSys.Tests
 			File.WriteAllText(Path.Combine(scriptPath, "config-" + number + ".xml"), xml + "</ufdata></config>");
 		}
 
+		private void ComponentConfig(string number, string component)
+		{
+			File.WriteAllText(Path.Combine(scriptPath, "config-" + number + ".xml"),
+				"<config><ufdatadll><dll>" + component + "</dll></ufdatadll></config>");
+		}
+
 		private static bool TableExists(string database, string table)
 		{
 			return Sql.Query(database, "SELECT 1 FROM sysobjects WHERE name='" + table + "' AND xtype='U'").Rows.Count == 1;
@@ -127,6 +133,30 @@ namespace DBEnginSys.Tests
 				Assert.Contains("版本不匹配", modals.Messages[0]);
 			}
 			Assert.False(TableExists(Account, "v_t"));
+		}
+
+		[Fact]
+		public void ComponentRunsWithAnOpenConnection()
+		{
+			ComponentConfig("1006", "UpgradeSample.Component");
+			string log = Program.ReadLog();
+			using (Modals modals = new Modals())
+			{
+				Assert.Equal(0, Program.Run("-n:ab-12-1006", "hidden"));
+			}
+			Assert.Contains("UpgradeSample.Component 执行成功", Program.ReadLog().Substring(log.Length));
+		}
+
+		[Fact]
+		public void MissingComponentEndsWith25001()
+		{
+			ComponentConfig("1007", "NoSuch.Component");
+			string log = Program.ReadLog();
+			using (Modals modals = new Modals())
+			{
+				Assert.Equal(25001, Program.Run("-n:ab-12-1007", "hidden"));
+			}
+			Assert.Contains("升级NoSuch.Component错误", Program.ReadLog().Substring(log.Length));
 		}
 
 		[Fact]
