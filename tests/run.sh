@@ -9,4 +9,5 @@ data=$(mktemp -d)
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --data "$data" --user sa --password dbe-test --port 1433 &
 server=$!
 trap 'kill $server; rm -rf "$data"' EXIT
+for i in $(seq 100); do (echo > /dev/tcp/127.0.0.1/1433) 2>/dev/null && break; sleep 0.2; done
 xvfb-run -a dotnet test tests/DBEnginSys.Tests.csproj
