@@ -59,14 +59,19 @@ namespace DBEnginSys.Tests
 		public const string User = "sa";
 		public const string Password = "dbe-test";
 
+		private static string ConnectionString(string database)
+		{
+			return "data source=" + Server + ";user id=" + User + ";password=" + Password + ";initial catalog=" + database;
+		}
+
 		public static DataTable Query(string database, string sql)
 		{
-			return DBAccess.ExecuteDataSet("data source=" + Server + ";user id=" + User + ";password=" + Password + ";initial catalog=" + database, sql).Tables[0];
+			return DBAccess.ExecuteDataSet(ConnectionString(database), sql).Tables[0];
 		}
 
 		public static void Execute(string database, string sql)
 		{
-			DBAccess.ExecuteSql("data source=" + Server + ";user id=" + User + ";password=" + Password + ";initial catalog=" + database, sql);
+			DBAccess.ExecuteSql(ConnectionString(database), sql);
 		}
 
 		/// <summary>A new, empty database; one that an earlier run left is dropped first.</summary>

@@ -45,10 +45,17 @@ namespace DBEnginSys.Tests
 			File.WriteAllText(Path.Combine(scriptPath, "config-" + number + ".xml"), xml + "</ufdata></config>");
 		}
 
-		private void ComponentConfig(string number, string component)
+		/// <summary>Upgrades hidden with one config file that names only this component; gives what the run logged.</summary>
+		private string UpgradeWithComponent(string number, string component, int exitCode)
 		{
 			File.WriteAllText(Path.Combine(scriptPath, "config-" + number + ".xml"),
 				"<config><ufdatadll><dll>" + component + "</dll></ufdatadll></config>");
+			string log = Program.ReadLog();
+			using (Modals modals = new Modals())
+			{
+				Assert.Equal(exitCode, Program.Run("-n:ab-12-" + number, "hidden"));
+			}
+			return Program.ReadLog().Substring(log.Length);
 		}
 
 		private static bool TableExists(string database, string table)
@@ -138,25 +145,13 @@ namespace DBEnginSys.Tests
 		[Fact]
 		public void ComponentRunsWithAnOpenConnection()
 		{
-			ComponentConfig("1006", "UpgradeSample.Component");
-			string log = Program.ReadLog();
-			using (Modals modals = new Modals())
-			{
-				Assert.Equal(0, Program.Run("-n:ab-12-1006", "hidden"));
-			}
-			Assert.Contains("UpgradeSample.Component 执行成功", Program.ReadLog().Substring(log.Length));
+			Assert.Contains("UpgradeSample.Component 执行成功", UpgradeWithComponent("1006", "UpgradeSample.Component", 0));
 		}
 
 		[Fact]
 		public void MissingComponentEndsWith25001()
 		{
-			ComponentConfig("1007", "NoSuch.Component");
-			string log = Program.ReadLog();
-			using (Modals modals = new Modals())
-			{
-				Assert.Equal(25001, Program.Run("-n:ab-12-1007", "hidden"));
-			}
-			Assert.Contains("升级NoSuch.Component错误", Program.ReadLog().Substring(log.Length));
+			Assert.Contains("升级NoSuch.Component错误", UpgradeWithComponent("1007", "NoSuch.Component", 25001));
 		}
 
 		[Fact]
