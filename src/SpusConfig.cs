@@ -60,7 +60,7 @@ namespace DBEnginSys
 		}
 
 		/// <summary>
-		/// U8安装路径
+		/// 安装路径
 		/// </summary>
 		public string SetupPath
 		{

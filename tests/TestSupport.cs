@@ -36,9 +36,18 @@ namespace DBEnginSys.Tests
 			return File.Exists(LogFile) ? File.ReadAllText(LogFile) : "";
 		}
 
+		/// <summary>
+		/// A newer patch key made as a folder in its own case, which Mono lists as it is (its
+		/// Registry API would create it in lower case).
+		/// </summary>
+		public const string NewerPatchFolder = "/etc/mono/registry/LocalMachine/software/selsaro/wf/v8.700/spinfo/CP-U872-2389-090815-RP";
+
 		/// <summary>Removes every registry key the tests may have made.</summary>
 		public static void ClearRegistry()
 		{
+			// Mono's DeleteSubKeyTree throws over a key folder it did not create in lower case.
+			if (Directory.Exists(NewerPatchFolder))
+				Directory.Delete(NewerPatchFolder);
 			Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Selsaro", false);
 		}
 
