@@ -139,9 +139,9 @@ namespace DBEnginSys
 								string q=arr[1].Trim().ToLower();
 								empty=q.Split(unam);
 								// The first two '-' parts are dropped, so "-n:ab-12-00017304"
-								// gives "00017304". Any error stops parsing the remaining
-								// arguments.
-								_questionID =q.Replace(empty[0]+"-"+empty[1]+"-","");
+								// gives "00017304"; a number without '-' is taken as it is. Any
+								// error stops parsing the remaining arguments.
+								_questionID =empty.Length>1 ? q.Replace(empty[0]+"-"+empty[1]+"-","") : q;
 							}
 							break;
 					}

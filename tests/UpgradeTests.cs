@@ -112,6 +112,19 @@ namespace DBEnginSys.Tests
 		}
 
 		[Fact]
+		public void PlainIssueNumberUpgradesItsOwnFile()
+		{
+			Script("plain.sql", "create table plain_t (id int)");
+			Config("1008", "plain.sql");
+			using (Modals modals = new Modals())
+			{
+				Assert.Equal(0, Program.Run("-n:1008", "hidden"));
+				Assert.Empty(modals.Messages);
+			}
+			Assert.True(TableExists("UFSystem", "plain_t"));
+		}
+
+		[Fact]
 		public void FailingScriptIsRolledBackAndEndsWith25001()
 		{
 			Script("sys.sql", "select 1\n");
