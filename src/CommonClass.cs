@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Threading;
 using System.Globalization;
 using System.Diagnostics;
+using System.Security.Cryptography;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -273,7 +274,7 @@ namespace DBEnginSys
                     dbInfoSetting.SetAttribute("database", strDBList.Replace(",", "|"));
                     dbInfoSetting.SetAttribute("authmethod", chkWindows.Checked.ToString() == "True" ? "1" : "0");
                     dbInfoSetting.SetAttribute("username", txtUserName.Text.Trim());
-                    dbInfoSetting.SetAttribute("userpwd", txtUserPwd.Text);
+                    dbInfoSetting.SetAttribute("userpwd", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(txtUserPwd.Text), null, DataProtectionScope.CurrentUser)));
                     spusCfgDoc.Save(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles) + @"\UFIDASPUS\csc\SpusConfig.xml");
                     SaveSetupInfo();
                     
@@ -281,6 +282,7 @@ namespace DBEnginSys
                 catch (Exception ex)
                 {
                     Trace.WriteLine("读取SpusConfig.xml文件出现错误！异常信息：" + ex.Message);
+                    throw;
                 }
                 return true;
             }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Xml;
 
 namespace DBEnginSys
@@ -111,6 +113,14 @@ namespace DBEnginSys
 			windowsAuth = dbInfo.GetAttribute("authmethod").Trim() == "1";
 			userName = dbInfo.GetAttribute("username").Trim();
 			password = dbInfo.GetAttribute("userpwd");
+			try
+			{
+				password = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(password), null, DataProtectionScope.CurrentUser));
+			}
+			catch
+			{
+				//旧版本保存的明文密码原样使用
+			}
 
 			doc = new XmlDocument();
 			doc.Load(SpusCscInfoFile);

@@ -77,9 +77,37 @@ namespace DBEnginSys.Tests
 			Assert.False(config.WindowsAuth);
 			Assert.Equal(Sql.User, config.UserName);
 			Assert.Equal(Sql.Password, config.Password);
+			Assert.DoesNotContain(Sql.Password, File.ReadAllText(Settings.Folder + "SpusConfig.xml"));
 			Assert.Equal(new object[] { "UFDATA_031_2015" }, config.UFDataList.ToArray());
 			Assert.Equal("12.10", config.U8Version);
 			Assert.Equal(setupPath, config.SetupPath);
+		}
+
+		[Fact]
+		public void SaveErrorIsShownAndKeepsTheWindowOpen()
+		{
+			Program.ClearRegistry();
+			int step = 0;
+			using (Modals modals = new Modals(form =>
+			{
+				step++;
+				if (step == 1)
+				{
+					Find(form, "txtServer").Text = Sql.Server;
+					Find(form, "txtUserName").Text = Sql.User;
+					Find(form, "txtUserPwd").Text = Sql.Password;
+					Click(form, "btnGetDB");
+					((CheckedListBox)Find(form, "lstDB")).SetItemChecked(0, true);
+					Click(form, "btnOK");
+				}
+				else
+					Click(form, "btnCancel");
+			}))
+			{
+				Assert.Equal(0, Program.Run());
+				Assert.Equal(2, step);
+				Assert.Contains("注册表中找不到安装路径", modals.Messages[0]);
+			}
 		}
 
 		[Fact]
