@@ -153,6 +153,7 @@ namespace DBEnginSys
                 RegistryKey Cluster = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Selsaro\WF\V8.700\Install\Installed\Cluster");
                 if (Cluster == null)
                     return false;
+                Cluster.Close();
                 return true;
             }
             catch
@@ -351,7 +352,7 @@ namespace DBEnginSys
             }
             else
             {
-                connString = "data source=" + txtServer.Text.Trim() + ";Current Language=Simplified Chinese;user id=" + txtUserName.Text.Trim() + ";password=\"" + txtUserPwd.Text + "\";initial catalog=master";
+                connString = "data source=" + txtServer.Text.Trim() + ";Current Language=Simplified Chinese;user id=\"" + txtUserName.Text.Trim().Replace("\"","\"\"") + "\";password=\"" + txtUserPwd.Text.Replace("\"","\"\"") + "\";initial catalog=master";
             }
            
 
@@ -701,6 +702,7 @@ namespace DBEnginSys
                      if (myKey == null)  
                         throw new Exception("注册表中找不到版本" + _u8Version + "安装路径");
                     _u8Path=myKey.GetValue(_u8ConfigPathKey).ToString();
+                    myKey.Close();
                     if(_u8Path.Trim()=="")
                         throw new Exception("注册表中" + _u8Version + "安装路径为空");
                         break; 
@@ -714,6 +716,7 @@ namespace DBEnginSys
                         //软件未安装
                         throw new Exception("注册表中找不到安装路径");
                     _u8Path = softKey.GetValue("").ToString();
+                    softKey.Close();
                     if (_u8Path.Trim() == "")
                         //软件卸载不彻底，未安装好，安装时的升级补丁出现异常
                         throw new Exception("注册表中安装路径为空");
@@ -722,6 +725,8 @@ namespace DBEnginSys
                         _u8Version = "8.700";
                     else
                         _u8Version = softKey.GetValue("").ToString();
+                    if (softKey != null)
+                        softKey.Close();
                 }
              
         }
@@ -733,6 +738,7 @@ namespace DBEnginSys
             {
                 RegistryKey softKey = myKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + key);
                 if (softKey == null) return false;
+                softKey.Close();
                 return true;
             }
             catch (Exception ex)

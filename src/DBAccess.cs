@@ -118,13 +118,13 @@ namespace DBEnginSys
 
 			string dbName=GetDBName(conStr);
 			
-			ArrayList dbLanguages=GetDBLanguages(conn,dbName);
-			ArrayList dbPlugins=GetDBPlugins(conn,dbName);
-
 			SqlTransaction trans=null;
 
 			try
 			{
+				ArrayList dbLanguages=GetDBLanguages(conn,dbName);
+				ArrayList dbPlugins=GetDBPlugins(conn,dbName);
+
 				string msg="";
 				// The version check runs before any script, so a mismatch stops this database
 				// before anything is applied; the exception reaches ExcuteSqlFile and also stops
@@ -194,12 +194,13 @@ namespace DBEnginSys
 				if(comName.Trim()=="")
 					continue;
 
+				object objConn=null;
 				try
 				{	
 					// Each component gets its own ADODB connection with long timeouts, is handed
 					// that connection through its UpUfdate method, and the connection is then
-					// closed; if UpUfdate throws, Close is not reached.
-					object objConn=Microsoft.VisualBasic.Interaction.CreateObject("ADODB.Connection","");
+					// closed; on an error an open connection is closed before the error is passed on.
+					objConn=Microsoft.VisualBasic.Interaction.CreateObject("ADODB.Connection","");
 					Microsoft.VisualBasic.Interaction.CallByName(objConn,"ConnectionTimeout",Microsoft.VisualBasic.CallType.Let,new Object[]{999});
 					Microsoft.VisualBasic.Interaction.CallByName(objConn,"CommandTimeout",Microsoft.VisualBasic.CallType.Let,new Object[]{999});
 				    Microsoft.VisualBasic.Interaction.CallByName(objConn,"Open",Microsoft.VisualBasic.CallType.Method,new Object[]{strAdoCnn,null,null,0});
@@ -214,6 +215,8 @@ namespace DBEnginSys
 				}
 				catch(System.Exception ex)
 				{
+					if(objConn!=null && Convert.ToInt32(Microsoft.VisualBasic.Interaction.CallByName(objConn,"State",Microsoft.VisualBasic.CallType.Get))==1)
+						Microsoft.VisualBasic.Interaction.CallByName(objConn,"Close",Microsoft.VisualBasic.CallType.Method,new Object[]{});
 					throw new Exception("升级" + comName + "错误:" + ex.Message + "\n数据库升级已取消。");
 				}
 			}
@@ -560,7 +563,8 @@ namespace DBEnginSys
 			if (regKey == null)
 				return true;
 
-			exeVersion=regKey.GetValue("").ToString();
+			exeVersion=Convert.ToString(regKey.GetValue(""));
+			regKey.Close();
 			
 			dbVersion=GetDBVersion(conn);
 			if(exeVersion=="" || dbVersion=="")
@@ -1135,7 +1139,7 @@ namespace DBEnginSys
 			if(config.WindowsAuth)
 				connStr="data source=" + config.ServerName + ";Current Language=Simplified Chinese;integrated security=SSPI;initial catalog=" + dbName ;
 			else
-				connStr="data source=" + config.ServerName + ";Current Language=Simplified Chinese;user id=" + config.UserName + ";password=\"" + config.Password + "\";initial catalog=" + dbName;
+				connStr="data source=" + config.ServerName + ";Current Language=Simplified Chinese;user id=\"" + config.UserName.Replace("\"","\"\"") + "\";password=\"" + config.Password.Replace("\"","\"\"") + "\";initial catalog=" + dbName;
 			return connStr;
 		}
 

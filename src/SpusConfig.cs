@@ -78,7 +78,7 @@ namespace DBEnginSys
 			{
 				if (windowsAuth)
 					return "data source=" + serverName + ";Current Language=Simplified Chinese;integrated security=SSPI;initial catalog=";
-				return "data source=" + serverName + ";Current Language=Simplified Chinese;user id=" + userName + ";password=\"" + password + "\";initial catalog=";
+				return "data source=" + serverName + ";Current Language=Simplified Chinese;user id=\"" + userName.Replace("\"","\"\"") + "\";password=\"" + password.Replace("\"","\"\"") + "\";initial catalog=";
 			}
 		}
 
@@ -91,7 +91,7 @@ namespace DBEnginSys
 			{
 				if (windowsAuth)
 					return "Provider=SQLOLEDB;Data Source=" + serverName + ";Integrated Security=SSPI;Initial Catalog=";
-				return "Provider=SQLOLEDB;Data Source=" + serverName + ";User ID=" + userName + ";Password=\"" + password + "\";Initial Catalog=";
+				return "Provider=SQLOLEDB;Data Source=" + serverName + ";User ID=\"" + userName.Replace("\"","\"\"") + "\";Password=\"" + password.Replace("\"","\"\"") + "\";Initial Catalog=";
 			}
 		}
 		#endregion
