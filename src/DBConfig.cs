@@ -373,15 +373,15 @@ namespace DBEnginSys
 				{
 					for (int j = i + 1;j<=arr.Count -1;j++)
 					{
-						if (int.Parse(GetNamePart(arr[j].ToString(),(int)FilePart.Number))<int.Parse(GetNamePart(arr[i].ToString(),(int)FilePart.Number)))
+						if (int.Parse(GetNamePart(arr[j].ToString(),FilePart.Number))<int.Parse(GetNamePart(arr[i].ToString(),FilePart.Number)))
 						{
 							tmp = arr[i].ToString();
 							arr[i] = arr[j];
 							arr[j] = tmp;
 						}
-						else if (int.Parse(GetNamePart(arr[j].ToString(),(int)FilePart.Number))==int.Parse(GetNamePart(arr[i].ToString(),(int)FilePart.Number)))
+						else if (int.Parse(GetNamePart(arr[j].ToString(),FilePart.Number))==int.Parse(GetNamePart(arr[i].ToString(),FilePart.Number)))
 						{
-							if (string.Compare(GetNamePart(arr[j].ToString(),(int)FilePart.CreateDate),GetNamePart(arr[i].ToString(),(int)FilePart.CreateDate))<0)
+							if (string.Compare(GetNamePart(arr[j].ToString(),FilePart.CreateDate),GetNamePart(arr[i].ToString(),FilePart.CreateDate))<0)
 							{
 								tmp = arr[i].ToString();
 								arr[i] = arr[j];
@@ -397,20 +397,18 @@ namespace DBEnginSys
 			}
 		}
 
-		private string GetNamePart(string fileName,int fPart)
+		private string GetNamePart(string fileName,FilePart fPart)
 		{
-			string[] arr = null;
-			char[] str = new char[]{'-'};
-			arr = fileName.Split(str);
-			if (fPart == (int)FilePart.Number)//文件序号部分
+			string[] arr = fileName.Split('-');
+			if (fPart == FilePart.Number)//文件序号部分
 			{
 				return arr[1];
 			}
-			else if (fPart == (int)FilePart.CreateDate)//创建日期部分
+			else if (fPart == FilePart.CreateDate)//创建日期部分
 			{
 				return arr[2];
 			}
-			else if (fPart == (int)FilePart.QuestionID)//问题号部分
+			else if (fPart == FilePart.QuestionID)//问题号部分
 			{
 				// For "config-1-2000-121-054210330.xml" this returns "121-054210330", and the
 				// Number and CreateDate parts are "1" and "2000".
@@ -431,9 +429,7 @@ namespace DBEnginSys
 		{
 			// A valid name starts with "config", ends with ".xml", has at least four '-' parts and
 			// a non-negative integer second part. Any parse error makes it invalid.
-			string[] arr = null;
-			char[] str = new char[]{'-'};
-			arr = fileName.ToLower().Split(str);
+			string[] arr = fileName.ToLower().Split('-');
 
 			try
 			{
@@ -456,7 +452,7 @@ namespace DBEnginSys
 				}
 
 				//指定问题号时,只升级问题号相同的配置文件.
-				if (questionID != "all" && questionID.ToLower() != GetNamePart(fileName,(int)FilePart.QuestionID).ToLower())
+				if (questionID != "all" && questionID.ToLower() != GetNamePart(fileName,FilePart.QuestionID).ToLower())
 				{
 					return false;
 				}
