@@ -745,7 +745,7 @@ namespace DBEnginSys
 			SqlDataAdapter adapter=new SqlDataAdapter();
 
 			//判断是否为基础库
-			string ibs=dbName.Substring(7,3);
+			string accId=dbName.Substring(7,3);
 
 			try
 			{
@@ -761,7 +761,7 @@ namespace DBEnginSys
 					adapter=new SqlDataAdapter();
 					cmd=new SqlCommand("SELECT name FROM master..sysdatabases WHERE name IN " 
 						+ "(SELECT DISTINCT 'UFData_'+cAcc_Id+'_'+CAST(iYear AS nvarchar(10)) FROM UFSystem..UA_Period WHERE cAcc_Id=@accId)",cn);
-					cmd.Parameters.AddWithValue("@accId", ibs);
+					cmd.Parameters.AddWithValue("@accId", accId);
 					cmd.CommandType=CommandType.Text;
 					adapter.SelectCommand=cmd;
 					adapter.Fill(ds);

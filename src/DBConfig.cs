@@ -202,8 +202,8 @@ namespace DBEnginSys
 			this.databaseList.Add(ufsystem);
 
 			//避免UFMETA重复升级
-			ArrayList xxUfmeta=new ArrayList();
-			string dbNameX="";
+			ArrayList addedUfmeta=new ArrayList();
+			string accId="";
 			string ufmetaName="";
 
 			// ufsystem is already first in the list, so an account entry named ufsystem is
@@ -222,22 +222,22 @@ namespace DBEnginSys
 				}
 
 				//保证账套之间的升级顺序
-				Database dbb=new Database(ufdata);
-				dbb.DBName=db;
-				this.databaseList.Add(dbb);
+				Database accountDB=new Database(ufdata);
+				accountDB.DBName=db;
+				this.databaseList.Add(accountDB);
 				// Characters 7 to 9 of the account name pick its ufmeta database, for example
 				// "UFDATA_001_2010" gives "001" and "ufmeta_001". Names shorter than 10 characters
 				// throw here.
-				dbNameX=db.Substring(7,3);
-				ufmetaName="ufmeta_" + dbNameX;
+				accId=db.Substring(7,3);
+				ufmetaName="ufmeta_" + accId;
 				// Each ufmeta database is added once, right after the first account that maps to
 				// it, so later accounts with the same code do not upgrade it again.
-				if (xxUfmeta.Contains(ufmetaName) == false)
+				if (addedUfmeta.Contains(ufmetaName) == false)
 				{
-					Database dbc=new Database(this.ufmeta);
-					dbc.DBName = ufmetaName;
-					this.databaseList.Add(dbc);
-					xxUfmeta.Add(ufmetaName);
+					Database ufmetaDB=new Database(this.ufmeta);
+					ufmetaDB.DBName = ufmetaName;
+					this.databaseList.Add(ufmetaDB);
+					addedUfmeta.Add(ufmetaName);
 				}
 			}
 			this.databaseList.Add(this.u8workflow);
