@@ -116,14 +116,12 @@ namespace DBEnginSys
 				return;
 			}
 			string[] arr = null;
-			string[] empty =null;
-			char[] str = new char[]{':'};
-			char[] unam=new char[]{'-'};
+			string[] issueParts =null;
 			try
 			{ 
 				for (int i=0;i<args.Length; i++)
 				{
-					arr = args[i].Split(str);
+					arr = args[i].Split(':');
 					switch (arr[0].Trim().ToLower())
 					{
 						case "-o":
@@ -137,11 +135,11 @@ namespace DBEnginSys
 							if (arr.Length>1)
 							{
 								string q=arr[1].Trim().ToLower();
-								empty=q.Split(unam);
+								issueParts=q.Split('-');
 								// The first two '-' parts are dropped, so "-n:ab-12-00017304"
 								// gives "00017304"; a number without '-' is taken as it is. Any
 								// error stops parsing the remaining arguments.
-								_questionID =empty.Length>1 ? q.Replace(empty[0]+"-"+empty[1]+"-","") : q;
+								_questionID =issueParts.Length>1 ? q.Replace(issueParts[0]+"-"+issueParts[1]+"-","") : q;
 							}
 							break;
 					}
