@@ -273,7 +273,7 @@ namespace DBEnginSys
                     updateSetting.SetAttribute("updatedatabase", "y");
                     dbInfoSetting.SetAttribute("dbserver", txtServer.Text.Trim());
                     dbInfoSetting.SetAttribute("database", strDBList.Replace(",", "|"));
-                    dbInfoSetting.SetAttribute("authmethod", chkWindows.Checked.ToString() == "True" ? "1" : "0");
+                    dbInfoSetting.SetAttribute("authmethod", chkWindows.Checked ? "1" : "0");
                     dbInfoSetting.SetAttribute("username", txtUserName.Text.Trim());
                     dbInfoSetting.SetAttribute("userpwd", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(txtUserPwd.Text), null, DataProtectionScope.CurrentUser)));
                     spusCfgDoc.Save(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles) + @"\UFIDASPUS\csc\SpusConfig.xml");
@@ -694,14 +694,12 @@ namespace DBEnginSys
                     if (IsRegeditExit(node.Attributes["UninstallGUID"].Value.ToString()))
                     {
                         _u8Version = node.Attributes["DisplayVersion"].Value.ToString();
-                        string _u8ConfigPathPos = "";
-                        string _u8ConfigPathKey = "";
-                        _u8ConfigPathPos = node.Attributes["RegistrySetupPathKeyPos"].Value.ToString();
-                        _u8ConfigPathKey = node.Attributes["RegistrySetupPathKey"].Value.ToString().Trim();
-                        RegistryKey myKey = Registry.LocalMachine.OpenSubKey(_u8ConfigPathPos);
+                        string u8ConfigPathPos = node.Attributes["RegistrySetupPathKeyPos"].Value.ToString();
+                        string u8ConfigPathKey = node.Attributes["RegistrySetupPathKey"].Value.ToString().Trim();
+                        RegistryKey myKey = Registry.LocalMachine.OpenSubKey(u8ConfigPathPos);
                      if (myKey == null)  
                         throw new Exception("注册表中找不到版本" + _u8Version + "安装路径");
-                    _u8Path=myKey.GetValue(_u8ConfigPathKey).ToString();
+                    _u8Path=myKey.GetValue(u8ConfigPathKey).ToString();
                     myKey.Close();
                     if(_u8Path.Trim()=="")
                         throw new Exception("注册表中" + _u8Version + "安装路径为空");
