@@ -691,7 +691,7 @@ namespace DBEnginSys
             XmlNodeList nodeLst = doc.SelectSingleNode(@"configuration/configSections/InstallInformation").ChildNodes;
                 foreach (XmlNode node in nodeLst)
                 {
-                    if (IsRegeditExit(node.Attributes["UninstallGUID"].Value.ToString()))
+                    if (IsRegeditExist(node.Attributes["UninstallGUID"].Value.ToString()))
                     {
                         _u8Version = node.Attributes["DisplayVersion"].Value.ToString();
                         string u8ConfigPathPos = node.Attributes["RegistrySetupPathKeyPos"].Value.ToString();
@@ -729,7 +729,7 @@ namespace DBEnginSys
              
         }
 
-        private bool IsRegeditExit(string key)
+        private bool IsRegeditExist(string key)
         {
             RegistryKey myKey = Registry.LocalMachine;
             try
