@@ -158,8 +158,7 @@ namespace DBEnginSys
 			}
 			catch(System.Exception ex)
 			{
-				string errMsg=ex.Message;
-				throw new Exception("数据库升级出现错误！" + errMsg + "\n数据库升级失败。");
+				throw new Exception("数据库升级出现错误！" + ex.Message + "\n数据库升级失败。");
 			}
 			finally
 			{

@@ -67,7 +67,7 @@ namespace DBEnginSys
 			_index = index;
 			// The percentage is 100 / count * index; with count 8 and index 2 it is 25. count must
 			// be above 0 and index at most count, or the value falls outside 0 to 100.
-			progressBar.Value =(System.Convert.ToInt16((double)100/(double)_count*index));
+			progressBar.Value =System.Convert.ToInt16(100.0/_count*index);
 			lblMsg.Text =_msgTitle + " " + fileName;
 			this.Refresh();
 			Application.DoEvents();
